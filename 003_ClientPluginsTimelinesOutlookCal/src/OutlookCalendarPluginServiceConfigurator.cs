@@ -1,0 +1,14 @@
+using Microsoft.Extensions.DependencyInjection;
+#pragma warning disable CS1591
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public class OutlookCalendarPluginServiceConfigurator : ManicTime.IServiceConfigurator
+    {
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddSingleton<OutlookCalendarDayViewLoader>();
+            services.AddSingleton<OutlookCalendarActivityFetcher>();
+        }
+    }
+}

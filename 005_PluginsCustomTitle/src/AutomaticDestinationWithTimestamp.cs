@@ -1,0 +1,19 @@
+using JumpList.Automatic;
+using System;
+
+#nullable enable
+
+namespace Plugins.CustomTitle
+{
+    public class AutomaticDestinationWithTimestamp
+    {
+        public AutomaticDestination AutomaticDestination { get; }
+        public DateTime Timestamp { get; }
+
+        public AutomaticDestinationWithTimestamp(AutomaticDestination automaticDestination, DateTime timestamp)
+        {
+            AutomaticDestination = automaticDestination;
+            Timestamp = timestamp;
+        }
+    }
+}
