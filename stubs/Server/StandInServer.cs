@@ -42,7 +42,7 @@ public sealed partial class StandInServer : IAsyncDisposable
     {
         Data = data;
         CertificatePemPath = Path.GetFullPath(certificatePemPath);
-        var certificate = CreateCertificate();
+        var certificate = Certificate.Value;
         File.WriteAllText(CertificatePemPath, certificate.ExportCertificatePem());
 
         var builder = WebApplication.CreateSlimBuilder();
@@ -73,6 +73,9 @@ public sealed partial class StandInServer : IAsyncDisposable
         server.HttpsAddress = addresses.First(a => a.StartsWith("https:")).Replace("127.0.0.1", "localhost");
         return server;
     }
+
+    // One certificate a process, so that a client that trusted it once trusts every server started after.
+    private static readonly Lazy<X509Certificate2> Certificate = new(CreateCertificate);
 
     private static X509Certificate2 CreateCertificate()
     {
