@@ -19,7 +19,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar;
 
 public class OutlookCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, GlobalAppSettings globalAppSettings) : IActivityFetcher
 {
-    public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, ManicTimeGrammar.DefaultNodeBehavior defaultNodeBehavior)
+    public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, Finkit.ManicTime.Shared.ManicTimeGrammar.DefaultNodeBehavior defaultNodeBehavior)
     {
         DayStartShift dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
         for (int date = endDate; date >= startDate; date--)

@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 #pragma warning disable CS1591
 
@@ -9,6 +10,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }

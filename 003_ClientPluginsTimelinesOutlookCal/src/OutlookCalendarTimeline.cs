@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Finkit.ManicTime.Common.Platform;
 using Finkit.ManicTime.Plugins.Timelines;
 using System;
 using System.Collections.Concurrent;

@@ -20,7 +20,7 @@ public static class Program
 {
     public static readonly string[] Parts =
     {
-        "Plugins.Acrobat", "Plugins.MsProject",
+        "ClientPlugins.Timelines.OutlookCalendar", "Plugins.Acrobat", "Plugins.MsProject",
     };
 
     public static int Main(string[] args)

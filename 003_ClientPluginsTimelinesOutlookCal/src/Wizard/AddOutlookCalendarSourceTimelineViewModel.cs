@@ -195,8 +195,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 				
 				if (State.EditedTimeline == null)
 				{
-					calendarTimeline = (OutlookCalendarTimeline)_timelineFactory.Create("Finkit.ManicTime.OutlookCalendar", "Finkit.ManicTime.OutlookCalendar");
-					calendarTimeline.SourceTypeName = "Finkit.ManicTime.OutlookCalendar";
+					calendarTimeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName);
+					calendarTimeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
 				}
 				else
 				{

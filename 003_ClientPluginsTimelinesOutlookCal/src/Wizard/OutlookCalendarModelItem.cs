@@ -1,4 +1,3 @@
-using Finkit.ManicTime.Shared.Plugins.OutlookCalendar;
 using System.ComponentModel;
 #pragma warning disable CS1591
 
