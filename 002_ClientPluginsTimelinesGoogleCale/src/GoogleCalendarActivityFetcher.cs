@@ -30,9 +30,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             var dayStartShift = this.globalAppSettings.GetSnapshot().GetDayStartShift();
             
-            for (; startDate >= endDate; startDate--)
+            for (; endDate >= startDate; endDate--)
             {
-                var activities = this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, startDate.AsStartDateTime(dayStartShift), startDate.AsEndDateTime(dayStartShift));
+                var activities = this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, endDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift));
                 foreach (var activity in activities.OrderByDescending(a => a.EndTime))
                     yield return activity;
             }
