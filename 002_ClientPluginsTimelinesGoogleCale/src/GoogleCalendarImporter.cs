@@ -1,12 +1,12 @@
 using System;
 using System.Linq;
 using ManicTime.GoogleCalendar;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
-using Oblatix.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Common;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -15,7 +15,7 @@ public class GoogleCalendarImporter
     private readonly GoogleCalendarService googleCalendarService;
     private readonly GlobalAppSettings globalAppSettings;
 
-    public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, Oblatix.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
+    public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
     {
         this.googleCalendarService = googleCalendarService;
         this.globalAppSettings = globalAppSettings;

@@ -1,5 +1,6 @@
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
@@ -19,5 +20,6 @@ public class GoogleCalendarPluginServiceConfigurator : ManicTime.IServiceConfigu
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarImporter>();
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -8,14 +8,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 	using System.Threading;
 	using System.Threading.Tasks;
 	using System.Windows;
-	using Oblatix.ManicTime.Client.Main.Views;
-	using Oblatix.ManicTime.Client.Views;
-	using Oblatix.ManicTime.Common;
-	using Oblatix.ManicTime.Common.Core;
-	using Oblatix.ManicTime.Common.Localization;
-	using Oblatix.ManicTime.Plugins.Timelines;
-	using Oblatix.ManicTime.Shared.Helpers;
+	using Finkit.ManicTime.Client.Main.Views;
+	using Finkit.ManicTime.Client.Views;
+	using Finkit.ManicTime.Common;
+	using Finkit.ManicTime.Common.Core;
+	using Finkit.ManicTime.Common.Localization;
+	using Finkit.ManicTime.Plugins.Timelines;
+	using Finkit.ManicTime.Shared.Helpers;
 	using Google.Apis.Auth.OAuth2;
+	using ManicTime.GoogleCalendar;
 
 	public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWizardState>
 	{
@@ -278,10 +279,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				if (_credential == null)
 					return false;
 
-				timeline = (GoogleCalendarTimeline)_timelineFactory.Create("GoogleCalendar", "");
+				timeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "");
 
 				timeline.SourceAddress = "";
-				timeline.SourceTypeName = "GoogleCalendar";
+				timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
 				timeline.TimelineKey = _tempTimelineKey;
 			}
 			else
