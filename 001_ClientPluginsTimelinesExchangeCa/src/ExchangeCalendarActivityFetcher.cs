@@ -37,7 +37,8 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
         var activities = timeline
             .GetFromCalendarSource(
                 startDate.ToDateTimeFromRawDayValue(DayStartShift.MinusOnehalf),
-                endDate.ToDateTimeFromRawDayValue(DayStartShift.MinusOnehalf)
+                (endDate + 1).ToDateTimeFromRawDayValue(DayStartShift.MinusOnehalf),
+                _timelineEntityFactory, _credentials, _office365CalenderService, _iIpe, _globalAppSettings
             )
             .OrderBy(a => a.EndTime)
             .ToList();

@@ -17,6 +17,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 public class ExchangeCalendarDayViewLoader : IDayViewLoader
 {
+    /// <summary>Minutes before its expiry at which the token is renewed.</summary>
+    public const int GlobalTokenExpireTime = 5;
+
     readonly ITimelineEntityFactory _timelineEntityFactory;
     readonly Office365Credentials _credentials;
     readonly Office365CalendarService _office365CalenderService;
@@ -45,7 +48,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                 var activities = timelinesWithTimestamps
             .Select(_ => _.Key)
             .Select(_timeline =>
-                _timeline.GetFromCalendarSource(fromLocalTime, toLocalTime).ToArray())
+                _timeline.GetFromCalendarSource(fromLocalTime, toLocalTime, _timelineEntityFactory, _credentials, _office365CalenderService, _iIpe, _globalAppSettings).ToArray())
             .ToArray();
 
                 onLoadComplete(timelinesWithTimestamps

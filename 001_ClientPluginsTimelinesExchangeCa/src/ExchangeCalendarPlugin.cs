@@ -1,6 +1,5 @@
 using System;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -24,7 +23,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             // Create TimelineType
             timelineType = new TimelineType(pluginContext.Spec,
-                    LegacyApi.ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+                    ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                     () => translator.GetTranslation("ManicTime/ExchangeCalendarReport/Label"))
                 .WithAllowMultipleInstances();
 
@@ -33,30 +32,30 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             // Register timeline factory
             timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(
-                LegacyApi.ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+                ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                 () => new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                     "ExchangeCalendar",
                     t => t.TimelineType.GetDefaultDisplayName()) { });
 
             // Register TimelineType's timeline entity as activity
-            timelineTypeRegistry.RegisterTimelineEntityFactory(LegacyApi.ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+            timelineTypeRegistry.RegisterTimelineEntityFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                 () => new SingleGroupActivity());
 
             // Register source type
             sourceTypeRegistry.RegisterSourceType(
-                new SourceType(LegacyApi.ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+                new SourceType(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                         () => translator.GetTranslation("SourceTypeExchangeCalendarName/Label"), 7)
                     .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
                     .WithIcon32Path("Images/activity  .png")
                     .WithGetDescription(() => translator.GetTranslation("AddExchangeCalendarSourceTimeline/Description")));
 
-            sourceTypeRegistry.RegisterActivityFetcher(LegacyApi.ExchangeCalendarLoaderPluginConstants.TimelineTypeName, exchangeCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, exchangeCalendarActivityFetcher);
 
             // Register loader
-            sourceTypeRegistry.RegisterDayViewLoader(LegacyApi.ExchangeCalendarLoaderPluginConstants.TimelineTypeName, loader);
+            sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, loader);
 
             // Register wizard
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(LegacyApi.ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                 createAddExchangeCalendarSourceTimelineViewModel);
         }
     }

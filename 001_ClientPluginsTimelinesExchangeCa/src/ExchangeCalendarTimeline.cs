@@ -5,6 +5,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     public class ExchangeCalendarTimeline : Timeline
     {
+        /// <summary>The property keys of a legacy timeline's user name and stored password.</summary>
+        public const string UserNameProperty = @"UserName";
+        public const string PasswordProperty = @"Password";
+
         public int Color
         {
             get { return GetPropertyValueOrDefault<int>(@"Color"); }

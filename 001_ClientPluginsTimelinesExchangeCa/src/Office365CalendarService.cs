@@ -1,17 +1,10 @@
 #pragma warning disable CS0618 // Type or member is obsolete
 
 using ClientPlugins.Timelines.ExchangeCalendar;
-using Finkit.ManicTime.Abstractions.Configuration;
-using Finkit.ManicTime.Abstractions.Main.Settings;
-using Finkit.ManicTime.Abstractions.Main.Settings.ExternalServices;
-using Finkit.ManicTime.Client.Common.Shared.Dto.Timelines;
-using Finkit.ManicTime.Client.Main.Logic;
-using Finkit.ManicTime.Client.Main.TimelineTypes;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Timelines;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Plugins.Timelines.Controls;
-using Finkit.ManicTime.Plugins.Timelines.Models.Data;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;

@@ -20,7 +20,7 @@ public static class Program
 {
     public static readonly string[] Parts =
     {
-        "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.Acrobat", "Plugins.CustomTitle", "Plugins.MsProject",
+        "ClientPlugins.Timelines.ExchangeCalendar", "ClientPlugins.Timelines.GoogleCalendar", "ClientPlugins.Timelines.OutlookCalendar", "Plugins.Acrobat", "Plugins.CustomTitle", "Plugins.MsProject",
     };
 
     public static int Main(string[] args)

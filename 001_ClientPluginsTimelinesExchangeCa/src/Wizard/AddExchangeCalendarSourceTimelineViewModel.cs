@@ -273,9 +273,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 if (State.EditedTimeline == null)
                 {
                     tl = (ExchangeCalendarTimeline)timelineFactory.Create(
-                        ExchangeCalendarLoaderPluginConstants.TypeName,
-                        ExchangeCalendarLoaderPluginConstants.TypeName);
-                    tl.SourceTypeName = ExchangeCalendarLoaderPluginConstants.TypeName;
+                        ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
+                        ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
+                    tl.SourceTypeName = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
                 }
                 else
                 {
