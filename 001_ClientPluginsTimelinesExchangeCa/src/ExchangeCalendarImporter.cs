@@ -133,7 +133,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             foreach (var item in calendarsItems)
             {
-                if (item.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != item.Start.ToClockLocalTime())
+                if ((item.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != item.Start.ToClockLocalTime()) ||
+                    (!item.IsAllDayEvent && (item.End.ToClockLocalTime() <= from || item.Start.ToClockLocalTime() >= to)))
                 {
                     continue;
                 }
