@@ -52,12 +52,8 @@ public class ExchangeCalendarTests
     {
         await using var server = await StandInServices.StartAsync(Data);
         using var parts = new PartsHost();
-        var timeline = NewTimeline(parts, properties);
-        var done = new TaskCompletionSource<(string[], Exception)>();
-        ((SourceTypeRegistry)parts.Get<ISourceTypeRegistry>()).DayViewLoaders[Type].BeginLoad(
-            new Dictionary<Timeline, object> { [timeline] = null }, day, day.AddDays(1),
-            (results, error) => done.SetResult((error == null ? Lines(results[timeline].Activities) : null, error)));
-        return await done.Task;
+        var (activities, error) = parts.LoadDay(NewTimeline(parts, properties), day, day.AddDays(1));
+        return (error == null ? Lines(activities) : null, error);
     }
 
     private static string[] Lines(IEnumerable<Activity> activities)
@@ -67,7 +63,7 @@ public class ExchangeCalendarTests
     public void PartRegistersItsTimelineSourceLoaderFetcherAndWizard()
     {
         using var parts = new PartsHost();
-        var sources = (SourceTypeRegistry)parts.Get<ISourceTypeRegistry>();
+        var sources = parts.Sources;
 
         Assert.Contains(Type, ((TimelineTypeRegistry)parts.Get<ITimelineTypeRegistry>()).TimelineTypes.Keys);
         Assert.Contains(Type, sources.SourceTypes.Keys);
@@ -112,7 +108,7 @@ public class ExchangeCalendarTests
         using var parts = new PartsHost();
         var day = DateOnly.FromDateTime(new DateTime(2026, 12, 1)).DayNumber;
 
-        var activities = ((SourceTypeRegistry)parts.Get<ISourceTypeRegistry>()).ActivityFetchers[Type]
+        var activities = parts.Sources.ActivityFetchers[Type]
             .Enumerate(NewTimeline(parts, Office365), day, day + 1, "", default);
 
         Assert.Equal(new[]

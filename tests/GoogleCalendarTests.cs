@@ -66,22 +66,16 @@ public class GoogleCalendarTests
         return timeline;
     }
 
-    private static SourceTypeRegistry Sources(PartsHost parts) => (SourceTypeRegistry)parts.Get<ISourceTypeRegistry>();
-
     private static (string[] lines, Exception error) LoadDay(PartsHost parts)
     {
-        var timeline = NewTimeline(parts, "work", "home");
-        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
-        Sources(parts).DayViewLoaders[GoogleCalendarPlugin.TimelineTypeName].BeginLoad(
-            new Dictionary<Timeline, object> { [timeline] = null }, Day, Day.AddDays(1), (result, error) => done.TrySetResult((result, error)));
-        var (results, exception) = done.Task.Result;
-        return (exception == null ? Lines(results[timeline].Activities) : null, exception);
+        var (activities, error) = parts.LoadDay(NewTimeline(parts, "work", "home"), Day, Day.AddDays(1));
+        return (error == null ? Lines(activities) : null, error);
     }
 
     private static string[] Fetch(PartsHost parts, int days, params string[] calendarsToShow)
     {
         var first = DateOnly.FromDateTime(Day).DayNumber;
-        return Lines(Sources(parts).ActivityFetchers[GoogleCalendarPlugin.TimelineTypeName]
+        return Lines(parts.Sources.ActivityFetchers[GoogleCalendarPlugin.TimelineTypeName]
             .Enumerate(NewTimeline(parts, calendarsToShow), first, first + days - 1, "", default));
     }
 

@@ -24,7 +24,7 @@ public class OutlookCalendarTests
     {
         using var parts = new PartsHost();
         var timelines = (TimelineTypeRegistry)parts.Get<ITimelineTypeRegistry>();
-        var sources = (SourceTypeRegistry)parts.Get<ISourceTypeRegistry>();
+        var sources = parts.Sources;
 
         Assert.Equal(TypeName, timelines.TimelineTypes[TypeName].TypeName);
         Assert.IsType<OutlookCalendarTimeline>(timelines.Create(TypeName, TypeName));
@@ -35,19 +35,14 @@ public class OutlookCalendarTests
     }
 
     [Fact]
-    public async Task DayViewLoaderLogsTheComFailureAndHandsItOnWithTheTimeline()
+    public void DayViewLoaderLogsTheComFailureAndHandsItOn()
     {
         using var parts = new PartsHost();
-        var timeline = CreateTimeline(parts);
-        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult> result, Exception error)>();
 
-        ((SourceTypeRegistry)parts.Get<ISourceTypeRegistry>()).DayViewLoaders[TypeName].BeginLoad(
-            new Dictionary<Timeline, object> { [timeline] = null }, new DateTime(2026, 12, 1), new DateTime(2026, 12, 2),
-            (result, error) => done.TrySetResult((result, error)));
-        var (result, error) = await done.Task;
+        var (activities, error) = parts.LoadDay(CreateTimeline(parts), new DateTime(2026, 12, 1), new DateTime(2026, 12, 2));
 
         Assert.NotNull(error);
-        Assert.Null(result[timeline]);
+        Assert.Null(activities);
         Assert.Contains("Outlook.Application", parts.Log);
     }
 
@@ -55,7 +50,7 @@ public class OutlookCalendarTests
     public void ActivityFetcherFailsAtTheComStep()
     {
         using var parts = new PartsHost();
-        var fetcher = ((SourceTypeRegistry)parts.Get<ISourceTypeRegistry>()).ActivityFetchers[TypeName];
+        var fetcher = parts.Sources.ActivityFetchers[TypeName];
         var day = new DateOnly(2026, 12, 1).DayNumber;
 
         Assert.ThrowsAny<Exception>(() => fetcher.Enumerate(CreateTimeline(parts), day, day + 1, "", default).ToArray());
