@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading.Tasks;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -32,16 +30,8 @@ public sealed class PartsHost : IDisposable
 
     public SourceTypeRegistry Sources => (SourceTypeRegistry)Get<ISourceTypeRegistry>();
 
-    /// <summary>Runs the day view loader registered for the timeline's type, as the start program's day command does;
-    /// a result that leaves out the timeline throws.</summary>
     public (IEnumerable<Activity> activities, Exception error) LoadDay(Timeline timeline, DateTime from, DateTime to)
-    {
-        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
-        Sources.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to,
-            (results, error) => done.TrySetResult((results, error)));
-        var (results, error) = done.Task.Result;
-        return (results?[timeline]?.Activities, error);
-    }
+        => Program.LoadDay(Sources, timeline, from, to);
 
     public void Dispose()
     {

@@ -56,17 +56,13 @@ public static class Program
             {
                 var timeline = ReadTimeline(timelines, args[1]);
                 var shift = services.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetDayStartShift();
-                var from = ParseDate(args[2]).AsStartDateTime(shift);
-                var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
-                sources.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
-                    from, ParseDate(args[2]).AsEndDateTime(shift), (result, error) => done.TrySetResult((result, error)));
-                var (results, exception) = done.Task.Result;
+                var (activities, exception) = LoadDay(sources, timeline, ParseDate(args[2]).AsStartDateTime(shift), ParseDate(args[2]).AsEndDateTime(shift));
                 if (exception != null)
                 {
                     Console.WriteLine($"error: {exception.Message}");
                     return 1;
                 }
-                Print(results[timeline].Activities);
+                Print(activities);
                 return 0;
             }
             case "activities":
@@ -109,6 +105,16 @@ public static class Program
                 ? property.Value.GetString()
                 : property.Value.Clone();
         return timeline;
+    }
+
+    /// <summary>Runs the day view loader registered for the timeline's type; a result that leaves out the timeline throws.</summary>
+    public static (IEnumerable<Activity> activities, Exception error) LoadDay(SourceTypeRegistry sources, Timeline timeline, DateTime from, DateTime to)
+    {
+        var done = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult>, Exception)>();
+        sources.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, to,
+            (results, error) => done.TrySetResult((results, error)));
+        var (results, error) = done.Task.Result;
+        return (results?[timeline]?.Activities, error);
     }
 
     /// <summary>A date as the host's raw day value: days since 0001-01-01.</summary>
