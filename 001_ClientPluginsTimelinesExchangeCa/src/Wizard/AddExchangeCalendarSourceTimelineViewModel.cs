@@ -182,7 +182,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
                 UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-                if (timeline.AccessToken == null)
+                if (timeline.AccessToken != null)
                     credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
 
                 initiallyChanged = true;
