@@ -148,7 +148,7 @@ public class CustomTitleTests : IDisposable
         writer.Write(new byte[24]);
         for (var i = 0; i < paths.Length; i++)
         {
-            writer.Write(new byte[96]);
+            writer.Write(new byte[100]);
             writer.Write(new DateTime(2026, 1, 1 + i, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc());
             writer.Write(-1);
             writer.Write(new byte[16]);

@@ -32,17 +32,18 @@ namespace JumpList.Automatic
             var count = reader.ReadInt32();
             reader.ReadBytes(24);
 
-            // Entry: hash, volume and object ids, host name, entry number, a float (88 + 8 bytes), last use
-            // (FILETIME, UTC) at 96, pin status at 104, then the path length in characters and the UTF-16 path:
-            // at 112/114 in version 1 (Windows 7, 8); at 128/130 in later versions, which end with 4 more bytes.
+            // Entry: a hash, volume and object ids, host name (88 bytes), entry number at 88, 4 empty bytes, a
+            // float at 96, last use (FILETIME, UTC) at 100, pin status at 108, then the path length in characters
+            // and the UTF-16 path: at 112/114 in version 1; in version 2 and later 16 more bytes come first
+            // (length and path at 128/130) and 4 more bytes end the entry.
             var entries = new List<DestListEntry>();
             for (var i = 0; i < count; i++)
             {
-                reader.ReadBytes(96);
+                reader.ReadBytes(100);
                 var lastUsed = DateTime.FromFileTimeUtc(reader.ReadInt64());
-                reader.ReadBytes(version >= 3 ? 20 : 4);
+                reader.ReadBytes(version >= 2 ? 20 : 4);
                 var path = new string(reader.ReadChars(reader.ReadUInt16()));
-                if (version >= 3)
+                if (version >= 2)
                     reader.ReadInt32();
                 entries.Add(new DestListEntry { Path = path, LastUsed = lastUsed });
             }
