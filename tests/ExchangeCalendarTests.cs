@@ -102,6 +102,18 @@ public class ExchangeCalendarTests
     }
 
     [Fact]
+    public async Task DayViewOfATimelineWithNoStoredTokenCacheUsesItsToken()
+    {
+        var properties = new Dictionary<string, object>(Office365);
+        properties.Remove("SerializedTokenCache");
+
+        var (activities, error) = await Day(properties, new DateTime(2026, 12, 1));
+
+        Assert.Null(error);
+        Assert.Equal(3, activities.Length);
+    }
+
+    [Fact]
     public async Task ActivitiesOverTwoDaysHoldBothDaysEventsOrderedByEnd()
     {
         await using var server = await StandInServices.StartAsync(Data);

@@ -110,19 +110,19 @@ public class Office365CalendarService
 
             if (timeline != null)
             {
-                SaveCredentialsToTimeline(timeline);
+                await SaveCredentialsToTimeline(timeline).ConfigureAwait(false);
             }
         }
     }
 
-    private void SaveCredentialsToTimeline(ExchangeCalendarTimeline timeline)
+    private async Task SaveCredentialsToTimeline(ExchangeCalendarTimeline timeline)
     {
         timeline.AccessToken = _globCredentials.AccessToken;
         timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntil);
         timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(x => (int)x).ToArray();
         timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
 
-        var savedTimeline = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
+        var savedTimeline = await _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).ConfigureAwait(false);
         timeline.Timestamp = savedTimeline.Timestamp;
     }
 }

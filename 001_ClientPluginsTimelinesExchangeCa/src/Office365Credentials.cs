@@ -71,7 +71,7 @@ public class Office365Credentials
         }
 
         AccessToken = timeline.AccessToken;
-        SerializedTokenCache = timeline.SerializedTokenCache!.Select(b => (byte)b).ToArray();
+        SerializedTokenCache = timeline.SerializedTokenCache?.Select(b => (byte)b).ToArray();
         SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
     }
 }

@@ -34,7 +34,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
                 MaxEntriesReturnedSpecified = true
             };
 
-            return GetCalendarItems(client, calendarView);
+            try
+            {
+                var items = GetCalendarItems(client, calendarView);
+                client.Close();
+                return items;
+            }
+            catch
+            {
+                client.Abort();
+                throw;
+            }
         }
         private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient svc, CalendarViewType view)
         {
