@@ -153,6 +153,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		async void DoAuthorize()
 		{
+			Error = null;
 			try
 			{
 				IsRefreshing = true;
@@ -163,6 +164,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			catch (OperationCanceledException)
 			{
+				return;
 			}
 			catch (Exception ex)
 			{
@@ -178,7 +180,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 			try
 			{
-				await DownloadCalendarsForSelection();
+				if (_credential != null)
+					await DownloadCalendarsForSelection();
 			}
 			catch (Exception ex)
 			{
@@ -200,7 +203,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["TL_GoogleCalendar_DefaultWizardName"] : State.EditedTimeline.DisplayName;
 
-				await DownloadCalendarsForSelection();
+				try
+				{
+					await DownloadCalendarsForSelection();
+				}
+				catch (Exception ex)
+				{
+					Error = ex;
+				}
 			}
 
 			AuthorizeCommand.CanExecute = isNewTimeline;
@@ -293,7 +303,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["TL_GoogleCalendar_DefaultName"] : Title;
 			timeline.UpdateInterval = TimeSpan.FromMinutes(LongUpdateInterval);
 
-			var selectedCalendars = CalendarList.Where(c => c.IsChecked).ToArray();
+			var selectedCalendars = CalendarList?.Where(c => c.IsChecked).ToArray() ?? [];
 
 			if (!selectedCalendars.Any())
 			{
