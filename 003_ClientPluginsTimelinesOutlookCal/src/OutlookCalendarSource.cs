@@ -225,11 +225,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 string? description;
 
                                 theEvent.DisplayName = outlookSubject + (string.IsNullOrEmpty(outlookTitleLocation) ? "" : " (" + outlookTitleLocation + ")");
-                                string calendarEventId = outlookCalendarEntry.GetType().InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, outlookCalendarEntry, null).ToString();
+                                string outlookCategories = outlookCalendarEntry.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, outlookCalendarEntry, null).ToString();
 
                                 if (useCategories)
                                 {
-                                    theEvent.Group = groups.GetGroup(calendarEventId);
+                                    theEvent.Group = groups.GetGroup(outlookCategories);
                                 }
                                 else
                                 {
@@ -278,6 +278,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         outlookCalendarEntry = outlookCalendarEnumarator.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, outlookCalendarEnumarator, null);
                     }
 
+                    Marshal.ReleaseComObject(outlookCalendarEnumarator);
                     Marshal.ReleaseComObject(accountItems);
                     Marshal.ReleaseComObject(accountFolders);
                 }
