@@ -85,10 +85,10 @@ namespace Plugins.CustomTitle
             {
                 if (_fileWatcher == null)
                     return;
-
-                if (String.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
-                    InvokeChanged();
             }
+
+            if (String.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
+                InvokeChanged();
         }
 
         private void HandleDirectoryWatcherEvent(object sender, RenamedEventArgs e)
