@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             CalendarWithItems[] calendarsItems, DateTime from, DateTime to, TimeSpan dayStartShift,
             Office365TimeZone office365TimeZone, bool useParentGroup)
         {
-            var activity = new List<Activity>();
+            var activities = new List<Activity>();
             var timeZone = TimeZoneInfo.FindSystemTimeZoneById(office365TimeZone.TimeZone);
 
             foreach (var calendarItems in calendarsItems)
@@ -93,11 +93,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     act.DetailsDescription = act.DisplayName.GetPluginDetailsDescription(name);
                     act.TooltipDescription = act.DisplayName.GetPluginTooltipDescription(name);
 
-                    activity.Add(act);
+                    activities.Add(act);
                 }
             }
 
-            return activity.ToArray();
+            return activities.ToArray();
         }
 
         private static Group WithDefaultStyle(this Group group)
@@ -129,7 +129,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.DisplayKey = group.DisplayName;
             group.SourceId = "Exchange Calendar";
 
-            var activity = new List<Activity>();
+            var activities = new List<Activity>();
 
             foreach (var item in calendarsItems)
             {
@@ -161,10 +161,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 act.DetailsDescription = act.DisplayName.GetPluginDetailsDescription(name);
                 act.TooltipDescription = act.DisplayName.GetPluginTooltipDescription(name);
 
-                activity.Add(act);
+                activities.Add(act);
             }
 
-            return activity.ToArray();
+            return activities.ToArray();
         }
     }
 }

@@ -8,7 +8,7 @@ using Finkit.ManicTime.Common;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
-    [PluginAttribute]
+    [Plugin]
     public class ExchangeCalendarPlugin
     {
         private const string PluginName = "ManicTime.Plugin.ExchangeCalendar.Name";
@@ -19,10 +19,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<AddExchangeCalendarSourceTimelineViewModel> createAddExchangeCalendarSourceTimelineViewModel,
             ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
         {
-            TimelineType timelineType = null;
-
             // Create TimelineType
-            timelineType = new TimelineType(pluginContext.Spec,
+            var timelineType = new TimelineType(pluginContext.Spec,
                     ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                     () => translator.GetTranslation("ManicTime/ExchangeCalendarReport/Label"))
                 .WithAllowMultipleInstances();
@@ -35,7 +33,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                 () => new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                     "ExchangeCalendar",
-                    t => t.TimelineType.GetDefaultDisplayName()) { });
+                    t => t.TimelineType.GetDefaultDisplayName()));
 
             // Register TimelineType's timeline entity as activity
             timelineTypeRegistry.RegisterTimelineEntityFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName,

@@ -53,14 +53,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
 
                 var app = PublicClientApplicationBuilder.Create(@"28b17914-f7f4-48f8-b77a-9741bfaf9348")
-                    .WithRedirectUri(@"http://localhost")
+                    .WithRedirectUri(AuthenticationConstants.ReplyUri)
                     .Build();
                 app.UserTokenCache.SetBeforeAccess(CacheLoad);
                 var accounts = await app.GetAccountsAsync().ConfigureAwait(false);
                 app.UserTokenCache.SetAfterAccess(CacheSave);
                 var credentials = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
                 globalCredentials.SetGlobalCredentials(credentials, tokenCache, cacheFormat);
-                app = null;
             }
             catch (Exception ex)
             {

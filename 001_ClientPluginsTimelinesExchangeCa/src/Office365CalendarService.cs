@@ -70,8 +70,8 @@ public class Office365CalendarService
     /// </summary>
     public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
     {
-        var googleCalendarData = await GetCalendars().ConfigureAwait(false);
-        var googleCalViewModelItems = googleCalendarData.Select(ca =>
+        var calendars = await GetCalendars().ConfigureAwait(false);
+        return calendars.Select(ca =>
         {
             return new Office365CalendarViewModelItem
             {
@@ -81,8 +81,6 @@ public class Office365CalendarService
                 CalendarColor = ClientColorHelper.FromArgb(ca.Color.IsNullOrEmpty() ? Office365DefaultCalendarColor.Get() : ColorHelper.ToArgb(ca.Color))
             };
         }).ToArray();
-
-        return googleCalViewModelItems;
     }
 
     /// <summary>
