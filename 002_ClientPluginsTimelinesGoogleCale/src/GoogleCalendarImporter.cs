@@ -15,7 +15,7 @@ public class GoogleCalendarImporter
     private readonly GoogleCalendarService googleCalendarService;
     private readonly GlobalAppSettings globalAppSettings;
 
-    public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
+    public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, GlobalAppSettings globalAppSettings)
     {
         this.googleCalendarService = googleCalendarService;
         this.globalAppSettings = globalAppSettings;
@@ -23,28 +23,28 @@ public class GoogleCalendarImporter
 
     public Activity[] GetEvents(string timelineKey, Func<Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)
     {
-        return googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(a =>
+        return googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(calendar =>
         {
             var group = createGroup();
-            group.SourceId = a.Id;
-            group.DisplayName = a.Title;
-            group.Color = a.Color;
+            group.SourceId = calendar.Id;
+            group.DisplayName = calendar.Title;
+            group.Color = calendar.Color;
             group.DisplayKey = group.DisplayName;
 
             var dayStartShift = globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
             var fromDateTime = from.AsStartDate(dayStartShift);
             var toDateTime = to.AsStartDate(dayStartShift);
-            return a.CalendarEvents.Where(a => !a.IsAllDay || (a.StartTime.DateTime.FromUnshiftedDateTime() <= fromDateTime && a.EndTime.DateTime.FromUnshiftedDateTime() >= toDateTime)).Select(a =>
+            return calendar.CalendarEvents.Where(e => !e.IsAllDay || (e.StartTime.DateTime.FromUnshiftedDateTime() <= fromDateTime && e.EndTime.DateTime.FromUnshiftedDateTime() >= toDateTime)).Select(e =>
             {
                 var activity = createActivity();
-                activity.SourceId = $"{group.GroupId}:{a.Id}";
-                activity.DisplayName = a.Summary + (!string.IsNullOrEmpty(a.Location) ? $" [{a.Location}]" : "");
-                var description = a.Description;
+                activity.SourceId = $"{group.GroupId}:{e.Id}";
+                activity.DisplayName = e.Summary + (!string.IsNullOrEmpty(e.Location) ? $" [{e.Location}]" : "");
+                var description = e.Description;
                 activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
                 activity.Group = group;
                 activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
 
-                if (a.IsAllDay)
+                if (e.IsAllDay)
                 {
                     activity.StartTime = from;
                     activity.EndTime = to;
@@ -52,8 +52,8 @@ public class GoogleCalendarImporter
                 }
                 else
                 {
-                    activity.StartTime = from > a.StartTime.DateTime ? from : a.StartTime.DateTime;
-                    activity.EndTime = to < a.EndTime.DateTime ? to : a.EndTime.DateTime;
+                    activity.StartTime = from > e.StartTime.DateTime ? from : e.StartTime.DateTime;
+                    activity.EndTime = to < e.EndTime.DateTime ? to : e.EndTime.DateTime;
                 }
                 return activity;
             });

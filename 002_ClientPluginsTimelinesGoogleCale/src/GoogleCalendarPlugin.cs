@@ -14,7 +14,7 @@ public class GoogleCalendarPlugin
     public const string SourceTypeName = "ManicTime/GoogleCalendar";
     public const string TimelineTypeName = "ManicTime/GoogleCalendar";
 
-    private const string GoogleCalendar = "ManicTime.Plugin.GoogleCalendar.Name";
+    private const string TimelineDisplayNameKey = "ManicTime.Plugin.GoogleCalendar.Name";
 
     public GoogleCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry,
         ISourceTypeRegistry sourceTypeRegistry, Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager.PluginContext pluginContext,
@@ -22,7 +22,7 @@ public class GoogleCalendarPlugin
         Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
         GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
     {
-        var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(GoogleCalendar))
+        var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(TimelineDisplayNameKey))
             .WithAllowMultipleInstances();
         timelineTypeRegistry.RegisterTimeline(timelineType);
         timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName,
@@ -30,7 +30,7 @@ public class GoogleCalendarPlugin
         timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
 
         sourceTypeRegistry.RegisterSourceType(
-            new SourceType(SourceTypeName, () => translator.GetTranslation(GoogleCalendar), 8)
+            new SourceType(SourceTypeName, () => translator.GetTranslation(TimelineDisplayNameKey), 8)
                 .WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
         sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, googleCalendarActivityFetcher);
         sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);

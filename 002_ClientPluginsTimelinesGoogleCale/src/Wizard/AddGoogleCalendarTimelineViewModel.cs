@@ -149,7 +149,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 		}
 
-		public bool ConnectionSuccessful => State.EditedTimeline == null && _credential == null ? false : Error == null;
+		public bool ConnectionSuccessful => (State.EditedTimeline != null || _credential != null) && Error == null;
 
 		async void DoAuthorize()
 		{
@@ -243,7 +243,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		public override async Task<bool> CanMoveToNextPage()
 		{
-			return await Task.Factory.StartNew(SetTimelineTitleIfUndefined);
+			return await Task.Factory.StartNew(SaveTimeline);
 		}
 
 		private async Task<bool> GetCredentialsAsync(CancellationToken cancellationToken)
@@ -269,16 +269,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 		}
 
-		private bool SetTimelineTitleIfUndefined()
+		private bool SaveTimeline()
 		{
 
 			return Application.Current.Dispatcher.Invoke(() =>
 			{
-				return InternalSetTimelineTitleIfUndefined();
+				return InternalSaveTimeline();
 			});
 		}
 
-		private bool InternalSetTimelineTitleIfUndefined()
+		private bool InternalSaveTimeline()
 		{
 			ConnectionStatusVisible = false;
 
