@@ -174,7 +174,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     Marshal.ReleaseComObject(accountsItems);
                 }
-                catch (COMException ex)
+                catch (COMException)
                 {
                     //Ignore ex
                 }
@@ -200,9 +200,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     accountItems.GetType().InvokeMember("Sort", System.Reflection.BindingFlags.InvokeMethod, null, accountItems, new object[] { "[Start]", false });
                     accountItems.GetType().InvokeMember("IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, null, accountItems, new object[] { true });
-                    dynamic outlookCalendarEnumarator = accountItems.GetType().InvokeMember("Restrict", System.Reflection.BindingFlags.InvokeMethod, null, accountItems, new object[] { filter });
-                    dynamic outlookCalendarEntry = outlookCalendarEnumarator.GetType().InvokeMember("GetFirst", System.Reflection.BindingFlags.InvokeMethod, null, outlookCalendarEnumarator, null);
-                    var activityMap = new Dictionary<string, Group>();
+                    dynamic restrictedItems = accountItems.GetType().InvokeMember("Restrict", System.Reflection.BindingFlags.InvokeMethod, null, accountItems, new object[] { filter });
+                    dynamic outlookCalendarEntry = restrictedItems.GetType().InvokeMember("GetFirst", System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
+                    var subjectGroups = new Dictionary<string, Group>();
 
                     while (outlookCalendarEntry != null)
                     {
@@ -216,15 +216,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             {
                                 string outlookSubject = outlookCalendarEntry.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, outlookCalendarEntry, null).ToString();
                                 string outlookLocation = outlookCalendarEntry.GetType().InvokeMember("Location", System.Reflection.BindingFlags.GetProperty, null, outlookCalendarEntry, null).ToString();
-                                string outlookTitleLocation = outlookCalendarEntry.GetType().InvokeMember("Location", System.Reflection.BindingFlags.GetProperty, null, outlookCalendarEntry, null).ToString();
                                 string outlookEntryId = outlookCalendarEntry.GetType().InvokeMember("EntryID", System.Reflection.BindingFlags.GetProperty, null, outlookCalendarEntry, null).ToString();
                                 string outlookDescription = outlookCalendarEntry.GetType().InvokeMember("Body", System.Reflection.BindingFlags.GetProperty, null, outlookCalendarEntry, null).ToString();
 
                                 Finkit.ManicTime.Plugins.Activities.Activity theEvent = getNewActivity();
                                 theEvent.SourceId = outlookEntryId;
-                                string? description;
 
-                                theEvent.DisplayName = outlookSubject + (string.IsNullOrEmpty(outlookTitleLocation) ? "" : " (" + outlookTitleLocation + ")");
+                                theEvent.DisplayName = outlookSubject + (string.IsNullOrEmpty(outlookLocation) ? "" : " (" + outlookLocation + ")");
                                 string outlookCategories = outlookCalendarEntry.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, outlookCalendarEntry, null).ToString();
 
                                 if (useCategories)
@@ -233,24 +231,22 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 }
                                 else
                                 {
-                                    var outlookSubjectTrimmed = outlookSubject;
-
-                                    if (!activityMap.ContainsKey(outlookSubjectTrimmed.ToLower()))
+                                    if (!subjectGroups.ContainsKey(outlookSubject.ToLower()))
                                     {
                                         Group subjectGroup = getNewGroup();
 
-                                        subjectGroup.DisplayName = outlookSubjectTrimmed;
+                                        subjectGroup.DisplayName = outlookSubject;
                                         subjectGroup.DisplayKey = subjectGroup.DisplayName;
-                                        subjectGroup.Color = Finkit.ManicTime.Shared.Helpers.RandomColorGenerator.GetRandomColor(outlookSubjectTrimmed);
-                                        subjectGroup.SourceId = outlookSubjectTrimmed;
+                                        subjectGroup.Color = Finkit.ManicTime.Shared.Helpers.RandomColorGenerator.GetRandomColor(outlookSubject);
+                                        subjectGroup.SourceId = outlookSubject;
 
-                                        activityMap.Add(outlookSubjectTrimmed.ToLower(), subjectGroup);
+                                        subjectGroups.Add(outlookSubject.ToLower(), subjectGroup);
                                     }
 
-                                    theEvent.Group = activityMap[outlookSubjectTrimmed.ToLower()];
+                                    theEvent.Group = subjectGroups[outlookSubject.ToLower()];
                                 }
 
-                                theEvent.TooltipDescription = description = string.IsNullOrEmpty(outlookLocation) && string.IsNullOrEmpty(outlookDescription)
+                                var description = string.IsNullOrEmpty(outlookLocation) && string.IsNullOrEmpty(outlookDescription)
                                     ? ""
                                     : !string.IsNullOrEmpty(outlookLocation)
                                         ? (!string.IsNullOrEmpty(outlookDescription) ? "Location: " + outlookLocation + Environment.NewLine + outlookDescription : "Location: " + outlookLocation)
@@ -275,10 +271,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         }
 
                         Marshal.ReleaseComObject(outlookCalendarEntry);
-                        outlookCalendarEntry = outlookCalendarEnumarator.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, outlookCalendarEnumarator, null);
+                        outlookCalendarEntry = restrictedItems.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
                     }
 
-                    Marshal.ReleaseComObject(outlookCalendarEnumarator);
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(accountItems);
                     Marshal.ReleaseComObject(accountFolders);
                 }

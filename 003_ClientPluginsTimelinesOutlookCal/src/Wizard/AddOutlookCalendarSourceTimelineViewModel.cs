@@ -219,7 +219,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 				OutlookCalendarImporter.GetEvents(outlookCalendars, UseCategories,
 					() => _timelineEntityFactory.Create<Group>(calendarTimeline),
 					() => _timelineEntityFactory.Create<Activity>(calendarTimeline),
-					Clock.Now().Date, Clock.Now().AddDays(0).Date, _globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
+					Clock.Now().Date, Clock.Now().Date, _globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
 
 				if (State.EditedTimeline == null)
 					State.AddTimeline(calendarTimeline);

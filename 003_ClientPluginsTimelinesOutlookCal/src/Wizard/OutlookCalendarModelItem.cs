@@ -36,8 +36,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
         protected void OnPropertyChanged(string propertyName)
         {
-            var changed = PropertyChanged;
-            changed?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }
